@@ -180,6 +180,8 @@ internal sealed class GameWindow : Form
 
     private void OpenExternal(ProcessStartInfo target)
     {
+        // Mono's shell execute never hands an address on to the desktop, so xdg-open is asked directly.
+        if (target.UseShellExecute && Environment.OSVersion.Platform == PlatformID.Unix) target = new("xdg-open", target.FileName);
         // The returned process handle is disposed at once; the window never tracks the browser.
         try { using (Process.Start(target)) { } }
         catch (Exception) { MessageBox.Show(this, "브라우저를 열 수 없습니다. 시작 안내에 있는 공식 주소로 접속해 주세요.", Text); }
